@@ -516,8 +516,6 @@ public class Content
                 // Get the different keys inside of the root
                 if (arrNamesInRoot.Count > 0)
                 {
-                    // Returned key names here are bare subkey names without hive or path, unlike
-                    // the other three lists.
                     arrNamesInRootTotal = m_RegisterManagement.FindRegistryKeysInKeys(strSubKey, arrNamesInRoot);
                 }
 

@@ -446,8 +446,9 @@ public class RegisterManagement
                     // contains it.
                     if (strEntry.ToLower().Contains(curKey.ToLower()))
                     {
-                        if (!arrRetList.Contains(curKey))
-                            arrRetList.Add(curKey);
+                        string strKeyName = _curRootKey.Name + "\\" + curKey + "\\";
+                        if (!arrRetList.Contains(strKeyName))
+                            arrRetList.Add(strKeyName);
                     }
                 }
             }
