@@ -3,6 +3,7 @@ using System.IO;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -88,10 +89,9 @@ public class Content
         }
         if (pstrEntry.Contains("%SysWOW64%"))
         {
-            // Derived by replacing "System32" in the system directory, e.g. C:\Windows\System32
-            // becomes C:\Windows\SysWOW64; this relies on the system directory containing that
-            // exact casing.
-            pstrEntry = pstrEntry.Replace("%SysWOW64%", Environment.SystemDirectory.Replace("System32","SysWOW64"));
+            // Derived by replacing "System32" in the system directory in any casing, e.g.
+            // C:\Windows\system32 becomes C:\Windows\SysWOW64.
+            pstrEntry = pstrEntry.Replace("%SysWOW64%", Regex.Replace(Environment.SystemDirectory, "System32", "SysWOW64", RegexOptions.IgnoreCase));
         }
         return pstrEntry;
     }
@@ -263,8 +263,7 @@ public class Content
     /// </summary>
     public void GetFilesFromXML(ref XMLParser pXMLParser, ref List<string> arrPaths, ref List<string> arrTotal, string strPath)
     {
-        // Declared outside the loop, so an unknown alias reuses the folder of the previous alias,
-        // or the empty string on the first one.
+        // An unknown alias gets the empty folder, which finds nothing.
         string strFolder = "";
 
         foreach (string strPathAlias in arrPaths)
@@ -292,6 +291,9 @@ public class Content
                     break;
                 case "SYSWOW64":
                     strFolder = Environment.GetEnvironmentVariable("windir") + "\\SysWOW64";
+                    break;
+                default:
+                    strFolder = "";
                     break;
             }
             // Get all files inside this folder

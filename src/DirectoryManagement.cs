@@ -31,7 +31,7 @@ class DirectoryManagement
 
         objRM.SetRootKey("HKEY_LOCAL_MACHINE");
         objRM.SetSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnce");
-        objRM.AddValue(pstrDirName, "cmd /c del \"" + pstrDirName + "\"");
+        objRM.AddValue(pstrDirName, "cmd /c rmdir /s /q \"" + pstrDirName + "\"");
         objRM.Close();
 
     }
@@ -82,7 +82,7 @@ class DirectoryManagement
             {
                 if (System.IO.Directory.Exists(strFileEntry))
                 {
-                    CopyDirectory(strFileEntry, strDestination + System.IO.Path.GetFileName(strFileEntry));
+                    bRetVal = CopyDirectory(strFileEntry, strDestination + System.IO.Path.GetFileName(strFileEntry)) && bRetVal;
                     // Recursively copy the contents
                 }
                 else
@@ -112,8 +112,8 @@ class DirectoryManagement
     public bool BackupDirectory(string pstrDirectory, string pstrBackupPath)
     {
         // The backup keeps the last two path levels: for C:\A\B\Drv the base is C:\A, strFile is
-        // \B\Drv and strSubFile is B\Drv.
-        string strPath = Directory.GetParent(pstrDirectory).Parent.FullName;
+        // \B\Drv and strSubFile is B\Drv. For C:\Drv the base is the drive root C:\.
+        string strPath = (Directory.GetParent(pstrDirectory).Parent ?? Directory.GetParent(pstrDirectory)).FullName;
         string strFile = pstrDirectory.Replace(strPath, "");
 
 
@@ -147,7 +147,7 @@ class DirectoryManagement
                     }
                 } 
                 strBackupDirectory += "\\";
-                CopyDirectory(pstrDirectory, strBackupDirectory);
+                bool bCopied = CopyDirectory(pstrDirectory, strBackupDirectory);
 
                 if (Directory.Exists(strBackupDirectory))
                 {
@@ -157,8 +157,8 @@ class DirectoryManagement
                 }
 
                 
-                // The result reflects only the removal. The result of the copy is ignored.
-                bRetVal = RemoveDirectory(pstrDirectory);
+                // The original is removed only when everything was copied.
+                bRetVal = bCopied && RemoveDirectory(pstrDirectory);
             }
             else
             {

@@ -23,6 +23,8 @@ public class RegisterManagement
 
     public void SetRootKey(string pstrRootKey)
     {
+        // The key opened before is closed, as every call replaces it
+        _curRootKey?.Close();
         switch (pstrRootKey)
         {
             case "HKEY_CLASSES_ROOT":
@@ -48,7 +50,7 @@ public class RegisterManagement
                 break;
         }
         // The hive name is remembered so SetSubKey can reopen from the hive each time; an unknown
-        // name keeps the previous key object but still records the new name.
+        // name keeps the previous, closed key object but still records the new name.
         curRootKey = pstrRootKey;
     }
 
@@ -80,9 +82,11 @@ public class RegisterManagement
         // The binder limits deserialization to the types a backup file is written with, so any
         // other type in the file throws.
         binaryFormatter.Binder = new RestoreBinder();
-        StreamReader streamReader = new StreamReader(pstrRestoreFile);
-        ArrayList arrRestoreInfo = (ArrayList)binaryFormatter.Deserialize(streamReader.BaseStream);
-        streamReader.Close();
+        ArrayList arrRestoreInfo;
+        using (StreamReader streamReader = new StreamReader(pstrRestoreFile))
+        {
+            arrRestoreInfo = (ArrayList)binaryFormatter.Deserialize(streamReader.BaseStream);
+        }
         List<structEntryKey> arrKeys = (List<structEntryKey>)arrRestoreInfo[0];
         List<structEntryValue> arrValues = (List<structEntryValue>)arrRestoreInfo[1];
 
@@ -92,14 +96,14 @@ public class RegisterManagement
             SetRootKey(curKey.strRootKey);
             // Keys are created first so values can be written into nested keys that had no values
             // of their own.
-            _curRootKey.CreateSubKey(curKey.strTotalPath);
+            _curRootKey.CreateSubKey(curKey.strTotalPath).Close();
         }
 
         // Create values
         foreach (structEntryValue curValue in arrValues)
         {
             SetRootKey(curValue.strRootKey);
-            _curRootKey.CreateSubKey(curValue.strTotalPath);
+            _curRootKey.CreateSubKey(curValue.strTotalPath).Close();
             SetSubKey(curValue.strTotalPath);
             _curRootKey.SetValue(curValue.strValueName, curValue.objValue, curValue.registryValueKind);
         }
@@ -348,7 +352,8 @@ public class RegisterManagement
         {
             structEntryValue curEntry = new structEntryValue();
             RegistryValueKind curValueKind = _curRootKey.GetValueKind(strVal);
-            var curObj = _curRootKey.GetValue(strVal);
+            // Expandable strings are kept as written, with their variable references
+            var curObj = _curRootKey.GetValue(strVal, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
             string strCurEntryName = strParentKey;
             curEntry.objValue = curObj;
             curEntry.registryValueKind = curValueKind;
@@ -508,7 +513,7 @@ public class RegisterManagement
 
     public void Close()
     {
-        // Throws if no key is current, for instance after a failed SetSubKey.
-        _curRootKey.Close();
+        // Does nothing if no key is current, for instance after a failed SetSubKey.
+        _curRootKey?.Close();
     }
 }

@@ -20,7 +20,7 @@ using System.IO;
             // A missing file is created empty, so the load below fails and the parser falls back
             // to an empty document.
             if (!File.Exists(pStrFileName))
-                File.Create(pStrFileName);
+                File.Create(pStrFileName).Close();
 
             XmlDocument xmlDoc = new XmlDocument();
             // Setting no resolver means external DTDs and entities referenced by the catalogue are

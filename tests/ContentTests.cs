@@ -37,6 +37,11 @@ public class ContentTests
         {
             File.Delete(strFilters);
         }
+
+        // A missing file is created empty and left free for the user to write
+        string strNewFilters = Path.Combine(TestFolders.Create(), "Filters.xml");
+        Assert.Empty(new XMLParser(strNewFilters).GetNodeChildNames("ROOT"));
+        File.WriteAllText(strNewFilters, "<ROOT />");
     }
 
     [Fact]
@@ -84,5 +89,11 @@ public class ContentTests
 
         // Nothing of NVIDIA's was made
         Assert.All(objController.GetContentEntry("NVIDIA_-_Display"), Assert.Empty);
+
+        // A find under a missing key finds nothing and leaves nothing to close
+        RegisterManagement objRegisterManagement = new RegisterManagement();
+        objRegisterManagement.SetRootKey("HKEY_LOCAL_MACHINE");
+        Assert.Empty(objRegisterManagement.FindRegistryKeys("SOFTWARE\\DSMissing\\", new List<string> { "nv" }));
+        objRegisterManagement.Dispose();
     }
 }

@@ -16,10 +16,17 @@ public static class TestFolders
     }
 
     // A key is flushed and closed before the code under test opens it
-    public static void SetValue(string pstrSubKey, string pstrName, object pValue)
+    public static void SetValue(string pstrSubKey, string pstrName, object pValue, RegistryValueKind? pKind = null)
     {
         RegistryKey objKey = Registry.LocalMachine.CreateSubKey(pstrSubKey);
-        objKey.SetValue(pstrName, pValue);
+        if (pKind == null)
+        {
+            objKey.SetValue(pstrName, pValue);
+        }
+        else
+        {
+            objKey.SetValue(pstrName, pValue, pKind.Value);
+        }
         objKey.Flush();
         objKey.Close();
     }

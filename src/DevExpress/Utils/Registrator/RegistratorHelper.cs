@@ -19,7 +19,7 @@ namespace DevExpress.Utils.Registrator {
 			RegisterUserItems(handler, baseType, designerHost);
 		}
 		protected virtual void RegisterUserItems(CheckTypeHandler handler, Type baseType, IDesignerHost designerHost) {
-			// Any exception, including from GetTypes, ends the whole scan silently.
+			// An exception while scanning one assembly, as from GetTypes, skips only that assembly.
 			try {
 				try {
 					// Resolving the root component's type through the host can load its assembly
@@ -30,11 +30,13 @@ namespace DevExpress.Utils.Registrator {
 			if(assemblies == null || assemblies.Length == 0) return;
 			foreach(Assembly assembly in assemblies) {
 				if(Array.IndexOf(systemNames, assembly.GetName().Name.ToLower(CultureInfo.InvariantCulture)) == -1) {
+					try {
 					foreach(Type type in assembly.GetTypes()) {
 						// A null base type passes every type; IsSubclassOf excludes the base type
 						// itself.
 						if(baseType == null || type.IsSubclassOf(baseType)) handler(type);
 					}
+					} catch { }
 				}
 			}
 			} catch { }
