@@ -24,7 +24,7 @@ public class RegisterManagement
     public void SetRootKey(string pstrRootKey)
     {
         // The key opened before is closed, as every call replaces it
-        _curRootKey?.Close();
+        Close();
         switch (pstrRootKey)
         {
             case "HKEY_CLASSES_ROOT":
