@@ -14,7 +14,7 @@ using Microsoft.Win32;//import this namespace to use the win registry class
 /// </summary>
 public class RegisterManagement
 {
-    private RegistryKey _curRootKey;
+    private RegistryKey m_CurrentKey;
     
     public virtual void Dispose()
     {
@@ -28,51 +28,51 @@ public class RegisterManagement
         switch (pstrRootKey)
         {
             case "HKEY_CLASSES_ROOT":
-                _curRootKey = Registry.ClassesRoot;
+                m_CurrentKey = Registry.ClassesRoot;
                 break;
             case "HKEY_CURRENT_CONFIG":
-                _curRootKey = Registry.CurrentConfig;
+                m_CurrentKey = Registry.CurrentConfig;
                 break;
             case "HKEY_CURRENT_USER":
-                _curRootKey = Registry.CurrentUser;
+                m_CurrentKey = Registry.CurrentUser;
                 break;
             case "HKEY_DYN_DATA":
-                _curRootKey = Registry.DynData;
+                m_CurrentKey = Registry.DynData;
                 break;
             case "HKEY_LOCAL_MACHINE":
-                _curRootKey = Registry.LocalMachine;
+                m_CurrentKey = Registry.LocalMachine;
                 break;
             case "HKEY_PERFORMANCE_DATA":
-                _curRootKey = Registry.PerformanceData;
+                m_CurrentKey = Registry.PerformanceData;
                 break;
             case "HKEY_USERS":
-                _curRootKey = Registry.Users;
+                m_CurrentKey = Registry.Users;
                 break;
         }
         // The hive name is remembered so SetSubKey can reopen from the hive each time; an unknown
         // name keeps the previous, closed key object but still records the new name.
-        curRootKey = pstrRootKey;
+        m_strRootKey = pstrRootKey;
     }
 
-    private string curRootKey;
+    private string m_strRootKey;
     public void SetSubKey(string pstrSubKey)
     {
-        SetRootKey(curRootKey);
+        SetRootKey(m_strRootKey);
         try
         {
             // Opens writable and replaces the current key; a missing subkey makes this null, and
             // callers check for null before use.
-            _curRootKey = _curRootKey.OpenSubKey(pstrSubKey, true);
+            m_CurrentKey = m_CurrentKey.OpenSubKey(pstrSubKey, true);
         }
         catch (Exception)
         {
-            _curRootKey = null;
+            m_CurrentKey = null;
         }
     }
 
     public void AddValue(string pstrName, string pstrValue)
     {
-        _curRootKey.SetValue(pstrName, pstrValue);
+        m_CurrentKey.SetValue(pstrName, pstrValue);
     }
 
     public void RestoreRegistry(string pstrRestoreFile)
@@ -96,16 +96,16 @@ public class RegisterManagement
             SetRootKey(curKey.strRootKey);
             // Keys are created first so values can be written into nested keys that had no values
             // of their own.
-            _curRootKey.CreateSubKey(curKey.strTotalPath).Close();
+            m_CurrentKey.CreateSubKey(curKey.strTotalPath).Close();
         }
 
         // Create values
         foreach (structEntryValue curValue in arrValues)
         {
             SetRootKey(curValue.strRootKey);
-            _curRootKey.CreateSubKey(curValue.strTotalPath).Close();
+            m_CurrentKey.CreateSubKey(curValue.strTotalPath).Close();
             SetSubKey(curValue.strTotalPath);
-            _curRootKey.SetValue(curValue.strValueName, curValue.objValue, curValue.registryValueKind);
+            m_CurrentKey.SetValue(curValue.strValueName, curValue.objValue, curValue.registryValueKind);
         }
     }
 
@@ -130,7 +130,7 @@ public class RegisterManagement
         bool bRes = true;
         try
         {
-            _curRootKey.DeleteSubKeyTree(strSubKeyName);
+            m_CurrentKey.DeleteSubKeyTree(strSubKeyName);
         }
         catch (Exception)
         {
@@ -153,12 +153,12 @@ public class RegisterManagement
 
         SetRootKey(strRootKey);
         SetSubKey(strSubKeyName);
-        if (_curRootKey != null)
+        if (m_CurrentKey != null)
         {
             bool bRes = true;
             try
             {
-                _curRootKey.DeleteValue(strSubSubKey);
+                m_CurrentKey.DeleteValue(strSubSubKey);
             }
             catch (Exception)
             {
@@ -298,10 +298,10 @@ public class RegisterManagement
     public void SaveRegistryKey(string pSubKey, string pstrBackupFile)
     {
         SetSubKey(pSubKey);
-        if (_curRootKey != null)
+        if (m_CurrentKey != null)
         {
-            string[] strKeys = _curRootKey.GetSubKeyNames();
-            string[] strValues = _curRootKey.GetValueNames();
+            string[] strKeys = m_CurrentKey.GetSubKeyNames();
+            string[] strValues = m_CurrentKey.GetValueNames();
 
             // Write all options to a (de)serializable ArrayList
             ArrayList arrEntries = new ArrayList();
@@ -321,7 +321,7 @@ public class RegisterManagement
     public void SaveRegistryValue(string pSubKey, string pValue, string pstrBackupFile)
     {
         SetSubKey(pSubKey);
-        if (_curRootKey != null)
+        if (m_CurrentKey != null)
         {
             // Create custom list
             string[] strValues = new String[1];
@@ -351,13 +351,13 @@ public class RegisterManagement
         foreach (string strVal in strValues)
         {
             structEntryValue curEntry = new structEntryValue();
-            RegistryValueKind curValueKind = _curRootKey.GetValueKind(strVal);
+            RegistryValueKind curValueKind = m_CurrentKey.GetValueKind(strVal);
             // Expandable strings are kept as written, with their variable references
-            var curObj = _curRootKey.GetValue(strVal, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
+            var curObj = m_CurrentKey.GetValue(strVal, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
             string strCurEntryName = strParentKey;
             curEntry.objValue = curObj;
             curEntry.registryValueKind = curValueKind;
-            curEntry.strRootKey = curRootKey;
+            curEntry.strRootKey = m_strRootKey;
             curEntry.strTotalPath = strCurEntryName;
             curEntry.strValueName = strVal;
             arrValues.Add(curEntry);
@@ -370,16 +370,16 @@ public class RegisterManagement
             // pSubKey is expected to end with a backslash, otherwise child paths would run
             // together.
             string strCurEntryName = strParentKey + strKey + '\\';
-            curEntry.strRootKey = curRootKey;
+            curEntry.strRootKey = m_strRootKey;
             curEntry.strTotalPath = strCurEntryName;
             arrKeys.Add(curEntry);
 
             // Recursive call
             SetSubKey(strCurEntryName);
-            if (_curRootKey != null)
+            if (m_CurrentKey != null)
             {
-                string[] strNewSubKeys = _curRootKey.GetSubKeyNames();
-                string[] strNewValues = _curRootKey.GetValueNames();
+                string[] strNewSubKeys = m_CurrentKey.GetSubKeyNames();
+                string[] strNewValues = m_CurrentKey.GetValueNames();
                 GetAllEntries(strCurEntryName, strNewValues, strNewSubKeys, ref arrValues, ref arrKeys);
             }
         }
@@ -389,16 +389,16 @@ public class RegisterManagement
     {
         List<string> arrRetList = new List<string>();
         SetSubKey(pSubKey);
-        if (_curRootKey != null)
+        if (m_CurrentKey != null)
         {
-            string[] strKeys = _curRootKey.GetSubKeyNames();
+            string[] strKeys = m_CurrentKey.GetSubKeyNames();
             foreach (string curKey in strKeys)
             {
                 if (pArrEntries.IndexOf(curKey) != -1)
                 {
                     // Results use the full key name including hive, in the "hive\path\name\" form
                     // that RemoveRegistry treats as a key.
-                    arrRetList.Add(_curRootKey.Name + "\\" + curKey + "\\");
+                    arrRetList.Add(m_CurrentKey.Name + "\\" + curKey + "\\");
                 }
             }
         }
@@ -408,14 +408,14 @@ public class RegisterManagement
     {
         List<string> arrRetList = new List<string>();
         SetSubKey(pSubKey);
-        if (_curRootKey != null)
+        if (m_CurrentKey != null)
         {
-            string[] strValues = _curRootKey.GetValueNames();
+            string[] strValues = m_CurrentKey.GetValueNames();
             foreach (string curVal in strValues)
             {
                 if (pArrEntries.IndexOf(curVal) != -1)
                 {
-                    arrRetList.Add(_curRootKey.Name + "\\" + curVal);
+                    arrRetList.Add(m_CurrentKey.Name + "\\" + curVal);
                 }
             }
         }
@@ -428,10 +428,10 @@ public class RegisterManagement
         string strKey = pSubKey.Substring(strSlash+1, pSubKey.Length - strSlash - 1);
         SetSubKey(strPath);
         string strRetVal = "";
-        if (_curRootKey != null)
+        if (m_CurrentKey != null)
         {
             // Returns null when the value is absent and throws if its data is not a string.
-            strRetVal = (string) _curRootKey.GetValue(strKey);
+            strRetVal = (string) m_CurrentKey.GetValue(strKey);
         }
         return strRetVal;
     }
@@ -439,9 +439,9 @@ public class RegisterManagement
     {
         List<string> arrRetList = new List<string>();
         SetSubKey(pSubKey);
-        if (_curRootKey != null)
+        if (m_CurrentKey != null)
         {
-            string[] strKeys = _curRootKey.GetSubKeyNames();
+            string[] strKeys = m_CurrentKey.GetSubKeyNames();
             foreach (string curKey in strKeys)
             {
                 // check to see if one of the entries is included
@@ -451,7 +451,7 @@ public class RegisterManagement
                     // contains it.
                     if (strEntry.ToLower().Contains(curKey.ToLower()))
                     {
-                        string strKeyName = _curRootKey.Name + "\\" + curKey + "\\";
+                        string strKeyName = m_CurrentKey.Name + "\\" + curKey + "\\";
                         if (!arrRetList.Contains(strKeyName))
                             arrRetList.Add(strKeyName);
                     }
@@ -479,17 +479,17 @@ public class RegisterManagement
         }
 
         // first get all sub-keys
-        if (_curRootKey != null)
+        if (m_CurrentKey != null)
         {
-            string[] strKeys = _curRootKey.GetSubKeyNames();
+            string[] strKeys = m_CurrentKey.GetSubKeyNames();
             foreach (string curKey in strKeys)
             {
                 // pSubKey must end with a backslash so the child name is appended as a separate
                 // level.
                 SetSubKey(pSubKey + curKey);
-                if (_curRootKey != null)
+                if (m_CurrentKey != null)
                 {
-                    string[] strValues = _curRootKey.GetValueNames();
+                    string[] strValues = m_CurrentKey.GetValueNames();
                     foreach (string curVal in strValues)
                     {
                         // Get all the possible keys we're interested in
@@ -499,9 +499,9 @@ public class RegisterManagement
                             int intIndex = arrKeys.IndexOf(curVal);
 
                             // compare value of the key
-                            string strValue = _curRootKey.GetValue(curVal).ToString();
+                            string strValue = m_CurrentKey.GetValue(curVal).ToString();
                             if (arrValues[intIndex] == strValue)
-                                arrRetList.Add(_curRootKey.Name + "\\");
+                                arrRetList.Add(m_CurrentKey.Name + "\\");
                         }
                     }
                 }
@@ -514,6 +514,6 @@ public class RegisterManagement
     public void Close()
     {
         // Does nothing if no key is current, for instance after a failed SetSubKey.
-        _curRootKey?.Close();
+        m_CurrentKey?.Close();
     }
 }
