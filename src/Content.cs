@@ -27,8 +27,8 @@ public class Content
     {
         // Read content XML
         Assembly _assembly = Assembly.GetExecutingAssembly();
-        Stream _imageStream = _assembly.GetManifestResourceStream("Driver_Sweeper.XML.Content.xml");
-        m_XMLParser = new XMLParser(_imageStream);
+        Stream streamContentXML = _assembly.GetManifestResourceStream("Driver_Sweeper.XML.Content.xml");
+        m_XMLParser = new XMLParser(streamContentXML);
 
         // Init
         m_DirectoryManagement = new DirectoryManagement();
@@ -52,13 +52,13 @@ public class Content
         // We only want to add new keys in the final list
         foreach (string strEntry in strArrExtraEntries)
         {
-            int strEntryCount = 0;
+            int intEntryCount = 0;
             foreach (string strContentEntry in strArrContentEntries)
             {
                 if (strContentEntry == strEntry)
-                    strEntryCount++;
+                    intEntryCount++;
             }
-            if (strEntryCount == 0)
+            if (intEntryCount == 0)
                 strArrAllEntries.Add(strEntry);
         }
         return strArrAllEntries;
@@ -318,7 +318,7 @@ public class Content
             string strFile = ReplaceEnvironmentVariables(strFileOld);
 
             // Find directory
-            string strFolder2 = Path.GetDirectoryName(strFile);
+            string strFileFolder = Path.GetDirectoryName(strFile);
 
             // Get vars
             string strFileName = Path.GetFileName(strFile);
@@ -326,14 +326,14 @@ public class Content
             // directory part is not expanded.
             List<string> arrList = new List<string> {strFileName};
             List<string> arrSearchList = arrList;
-            arrSearchList = m_FileManagement.FindFiles(strFolder2, arrSearchList);
+            arrSearchList = m_FileManagement.FindFiles(strFileFolder, arrSearchList);
 
             // List them in total list
-            foreach (string strFile2 in arrSearchList)
+            foreach (string strFoundFile in arrSearchList)
             {
-                if (arrTotal.IndexOf(strFile2) == -1)
+                if (arrTotal.IndexOf(strFoundFile) == -1)
                 {
-                    arrTotal.Add(strFile2);
+                    arrTotal.Add(strFoundFile);
                 }
             }
         }
@@ -464,9 +464,9 @@ public class Content
 
                 for (int i = 1; i < curKeyList.Count; i++)
                 {
-                    string[] items2 = curKeyList[i];
-                    string strToken = items2[0];
-                    string strValue = items2[1];
+                    string[] itemsToken = curKeyList[i];
+                    string strToken = itemsToken[0];
+                    string strValue = itemsToken[1];
 
                     switch (strToken)
                     {

@@ -9,15 +9,15 @@ class DirectoryManagement
     /// </summary>
     public List<string> FindDirectories(List<string> parrList)
     {
-        List<string> arrFlag = new List<string>();
+        List<string> arrRetList = new List<string>();
         foreach (String strEntry in parrList)
         {
             if (Directory.Exists(strEntry))
             {
-                arrFlag.Add(strEntry);
+                arrRetList.Add(strEntry);
             }
         }
-        return arrFlag;
+        return arrRetList;
     }
 
     /// <summary>

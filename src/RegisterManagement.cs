@@ -200,13 +200,13 @@ public class RegisterManagement
 
             // Get backup path
             Random rndGenerator = new Random();
-            int strRand = rndGenerator.Next();
+            int nRand = rndGenerator.Next();
 
-            while (File.Exists(pstrBackupPath + strRand + ".dsr"))
+            while (File.Exists(pstrBackupPath + nRand + ".dsr"))
             {
-                strRand = rndGenerator.Next();
+                nRand = rndGenerator.Next();
             }
-            string strFilename = pstrBackupPath + strRand + ".dsr";
+            string strFilename = pstrBackupPath + nRand + ".dsr";
 
             // Save key to file
             SetRootKey(strRootKey);
@@ -423,9 +423,9 @@ public class RegisterManagement
     }
     public string GetRegistryEntry(string pSubKey)
     {
-        int strSlash = pSubKey.LastIndexOf('\\');
-        string strPath = pSubKey.Substring(0, strSlash+1);
-        string strKey = pSubKey.Substring(strSlash+1, pSubKey.Length - strSlash - 1);
+        int intSlash = pSubKey.LastIndexOf('\\');
+        string strPath = pSubKey.Substring(0, intSlash+1);
+        string strKey = pSubKey.Substring(intSlash+1, pSubKey.Length - intSlash - 1);
         SetSubKey(strPath);
         string strRetVal = "";
         if (m_CurrentKey != null)
