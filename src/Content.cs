@@ -324,9 +324,7 @@ public class Content
             string strFileName = Path.GetFileName(strFile);
             // Only the file name part is used as the search pattern, so a wildcard in the
             // directory part is not expanded.
-            List<string> arrList = new List<string> {strFileName};
-            List<string> arrSearchList = arrList;
-            arrSearchList = m_FileManagement.FindFiles(strFileFolder, arrSearchList);
+            List<string> arrSearchList = m_FileManagement.FindFiles(strFileFolder, new List<string> {strFileName});
 
             // List them in total list
             foreach (string strFoundFile in arrSearchList)

@@ -15,8 +15,7 @@ public class Controller
 
     public List<string> GetContent()
     {
-        List<string> arrDrivers = m_Content.GetContentEntries();
-        return arrDrivers;
+        return m_Content.GetContentEntries();
     }
 
     //List<List<string>> - [Files, Directories, Registry][entry]

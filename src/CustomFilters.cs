@@ -31,11 +31,9 @@ public class CustomFilters
     {
         if (blnXMLAvailable)
         {
-            List<string> m_arrKeys = m_XMLParser.GetNodeChildNames("ROOT");
-            return m_arrKeys;
+            return m_XMLParser.GetNodeChildNames("ROOT");
         }
-        List<string> strArrContentEntries = new List<string>();
-        return strArrContentEntries;
+        return new List<string>();
     }
 
     public virtual void Dispose()
