@@ -26,8 +26,8 @@ public class Content
     public Content()
     {
         // Read content XML
-        Assembly _assembly = Assembly.GetExecutingAssembly();
-        Stream streamContentXML = _assembly.GetManifestResourceStream("Driver_Sweeper.XML.Content.xml");
+        Assembly objAssembly = Assembly.GetExecutingAssembly();
+        Stream streamContentXML = objAssembly.GetManifestResourceStream("Driver_Sweeper.XML.Content.xml");
         m_XMLParser = new XMLParser(streamContentXML);
 
         // Init
